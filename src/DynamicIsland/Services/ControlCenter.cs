@@ -116,7 +116,9 @@ public static class ControlCenter
         try
         {
             // The OEM code page lets non-ASCII profile names decode so they can match in
-            // ConnectedVpn.
+            // ConnectedVpn. .NET knows no OEM code page until the code-pages provider is
+            // registered, and GetEncoding would throw.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             var psi = new ProcessStartInfo("rasdial.exe", args)
             {
                 UseShellExecute = false,
