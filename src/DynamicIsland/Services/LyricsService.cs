@@ -342,9 +342,11 @@ public sealed partial class LyricsService
 
     /// <summary>
     /// Tried in this order on first use; each host has its own wait, shorter than the client's 20 s
-    /// timeout.
+    /// timeout. DYNAMICISLAND_LRCLIB_URL, when set, is the only host (the stand-in in stubs/).
     /// </summary>
     private static readonly (string Url, TimeSpan Wait)[] Hosts =
+        Environment.GetEnvironmentVariable("DYNAMICISLAND_LRCLIB_URL") is { Length: > 0 } standIn
+            ? [(standIn.TrimEnd('/'), TimeSpan.FromSeconds(6))] : new[]
     {
         ("https://lyrics-mirror.example/lrclib", TimeSpan.FromSeconds(6)),
         ("https://lrclib.net", TimeSpan.FromSeconds(12)),

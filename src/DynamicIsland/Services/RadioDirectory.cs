@@ -48,6 +48,14 @@ public static class RadioDirectory
         return _host = "de1.api.radio-browser.info";
     }
 
+    /// <summary>
+    /// DYNAMICISLAND_RADIO_URL stands in for https://{mirror} (the stand-in in stubs/), and the
+    /// mirror lookup is skipped.
+    /// </summary>
+    static async Task<string> BaseAsync() =>
+        Environment.GetEnvironmentVariable("DYNAMICISLAND_RADIO_URL") is { Length: > 0 } standIn
+            ? standIn.TrimEnd('/') : "https://" + await HostAsync();
+
     public sealed record Station(string Id, string Name, string Url, string Info);
 
     /// <summary>most played working HTTPS stations whose name matches the query; on failure the kept server is dropped</summary>
@@ -58,9 +66,9 @@ public static class RadioDirectory
         var name = cleaned.Length > 0 ? "&name=" + Uri.EscapeDataString(cleaned) : "";
         try
         {
-            var host = await HostAsync();
+            var host = await BaseAsync();
             return Parse(await Http.GetStringAsync(
-                $"https://{host}/json/stations/search?limit=60&hidebroken=true&is_https=true&order=clickcount&reverse=true{name}"));
+                $"{host}/json/stations/search?limit=60&hidebroken=true&is_https=true&order=clickcount&reverse=true{name}"));
         }
         catch { _host = ""; throw; }
     }
@@ -99,9 +107,9 @@ public static class RadioDirectory
         if (!Guid.TryParse(s.Id, out var id)) return;
         try
         {
-            var host = await HostAsync();
+            var host = await BaseAsync();
             // The answer is ignored. A failure is only logged and keeps the mirror.
-            await Http.GetStringAsync($"https://{host}/json/url/{id}");
+            await Http.GetStringAsync($"{host}/json/url/{id}");
         }
         catch (Exception ex) { Log.Write("radio: count: " + ex.GetType().Name); }
     }
