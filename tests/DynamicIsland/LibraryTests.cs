@@ -10,12 +10,12 @@ public sealed class StickyNoteTests
     public void CommitAddsEditsAndRemoves()
     {
         List<Note> notes = [];
-        var first = StickyNote.Commit(notes, null, "Buy milk", Now);
-        var second = StickyNote.Commit(notes, null, "Call mum", Now.AddMinutes(1));
+        var first = StickyNote.Commit(notes, null, "Buy milk", Now)!;
+        var second = StickyNote.Commit(notes, null, "Call mum", Now.AddMinutes(1))!;
         Assert.Equal([second, first], notes);                     // the newest goes first
 
         Assert.Same(first, StickyNote.Commit(notes, first, "Buy oat milk", Now.AddMinutes(2)));
-        Assert.Equal(("Buy oat milk", Now), (first!.Text, first.Created));
+        Assert.Equal(("Buy oat milk", Now), (first.Text, first.Created));
 
         Assert.Null(StickyNote.Commit(notes, first, "  \n ", Now));  // emptied: gone
         Assert.Equal([second], notes);
@@ -24,7 +24,7 @@ public sealed class StickyNoteTests
 
         // Removed while on screen: saved again as a new note.
         var lost = new Note { Text = "old", Created = Now };
-        var saved = StickyNote.Commit(notes, lost, "Still wanted", Now.AddHours(1));
+        var saved = StickyNote.Commit(notes, lost, "Still wanted", Now.AddHours(1))!;
         Assert.NotSame(lost, saved);
         Assert.Equal([saved, second], notes);
     }
