@@ -136,9 +136,10 @@ public sealed class ClaudeBridgeTests
     }
 
     [Theory]
-    [InlineData("allow")]
-    [InlineData("deny")]
-    public async Task PermissionAnswerCarriesTheDecision(string decision)
+    [InlineData("allow", "Bash", """{"command":"ls -la","description":"List files"}""", "List files\nls -la")]
+    [InlineData("deny", "Bash", """{"command":"ls -la","description":"List files"}""", "List files\nls -la")]
+    [InlineData("allow", "NotebookEdit", """{"notebook_path":"/home/me/app/a.ipynb","new_source":"x = 1"}""", "/home/me/app/a.ipynb")]
+    public async Task PermissionAnswerCarriesTheDecision(string decision, string tool, string input, string details)
     {
         ClaudeBridge.PermissionRequest? asked = null;
         Action<ClaudeBridge.PermissionRequest> decide = r => { asked = r; r.Decision.TrySetResult(decision); };
@@ -147,14 +148,14 @@ public sealed class ClaudeBridgeTests
         {
             using var response = await Post("/permission", new
             {
-                hook_event_name = "PermissionRequest", tool_name = "Bash", cwd = "/home/me/app",
-                tool_input = new { command = "ls -la", description = "List files" },
+                hook_event_name = "PermissionRequest", tool_name = tool, cwd = "/home/me/app",
+                tool_input = JsonNode.Parse(input),
             });
             var answer = JsonNode.Parse(await response.Content.ReadAsStringAsync())!["hookSpecificOutput"]!;
             Assert.Equal("PermissionRequest", (string?)answer["hookEventName"]);
             Assert.Equal(decision, (string?)answer["decision"]!["behavior"]);
             Assert.Equal(decision == "deny", answer["decision"]!["message"] is not null);
-            Assert.Equal(("Bash", "List files\nls -la", "app"), (asked!.Tool, asked.Details, asked.Project));
+            Assert.Equal((tool, details, "app"), (asked!.Tool, asked.Details, asked.Project));
         }
         finally { Bridge.PermissionRequested -= decide; }
     }

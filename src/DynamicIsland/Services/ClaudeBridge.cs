@@ -261,7 +261,8 @@ public sealed class ClaudeBridge
         var primary = tool switch
         {
             "Bash" or "PowerShell" or "apply_patch" or "shell" => s("command"),
-            "Edit" or "Read" or "Write" or "NotebookEdit" => s("file_path"),
+            "Edit" or "Read" or "Write" => s("file_path"),
+            "NotebookEdit" => s("notebook_path"),
             "WebFetch" => s("url"),
             "WebSearch" => s("query"),
             _ => null

@@ -63,7 +63,7 @@ public sealed class SpringEase : EasingFunctionBase
 
     public SpringEase()
     {
-        EasingMode = EasingMode.EaseOut;
+        EasingMode = EasingMode.EaseIn;
     }
 
     protected override double EaseInCore(double t)
