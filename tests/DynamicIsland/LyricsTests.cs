@@ -98,6 +98,7 @@ public sealed class LyricsTests
     {
         Assert.Equal(("Artist", "Song"), LyricsService.Clean("Channel", "Artist - Song (Official Video) | Live at Venue"));
         Assert.Equal(("Band", "Song"), LyricsService.Clean("Band - Topic", "Song - 2011 Remaster"));
+        Assert.Equal(("Artist", "Deliver Me"), LyricsService.Clean("Channel", "Artist - Deliver Me"));
         Assert.Equal(("Band", "Song"), LyricsService.Clean("Band", "Song (feat. Guest) [prod. by Someone]"));
         Assert.Equal(("Band", "Song"), LyricsService.Clean("Band 🎵", "Song  ✨"));
     }

@@ -380,8 +380,9 @@ public sealed partial class LyricsService
     [GeneratedRegex(@"\s*[\(\[](?:feat\.?|ft\.?|featuring|при уч\.)\s[^\)\]]*[\)\]]", RegexOptions.IgnoreCase)]
     private static partial Regex Featuring();
 
-    // a suffix after a dash that is a release version marker
-    [GeneratedRegex(@"\s+-\s+[^-]*(remaster|live|version|edit|mix|mono|stereo|acoustic|demo)[^-]*$", RegexOptions.IgnoreCase)]
+    // a suffix after a dash that is a release version marker, as a word of its own ("Remix",
+    // "Remastered" and "Edition" count; "Deliver" holds no "live")
+    [GeneratedRegex(@"\s+-\s+[^-]*\b(?:re)?(remaster|live|version|edit|mix|mono|stereo|acoustic|demo)(?:ed|ion)?\b[^-]*$", RegexOptions.IgnoreCase)]
     private static partial Regex VersionSuffix();
 
     // "feat.", "ft.", "featuring", "x", "&" - the stated artist goes through different separators
