@@ -98,8 +98,9 @@ public sealed class NotificationStack : StackPanel
         Background = Brushes.Transparent;
         Visibility = Visibility.Collapsed;
         MouseEnter += (_, _) => { _hovered = true; Relayout(); };
-        // Ignored mid-drag; the card moving under the pointer can raise MouseLeave.
-        MouseLeave += (_, _) => { if (_drag is not null) return; _hovered = false; Relayout(); };
+        // Ignored mid-swipe; the card moving under the pointer can raise MouseLeave. A press that
+        // moved no card holds no capture, so its Up can be lost outside: it ends here.
+        MouseLeave += (_, _) => { if (_drag is { Axis: 'x' }) return; _drag = null; _hovered = false; Relayout(); };
     }
 
     /// <param name="item">Newest at the head.</param>
@@ -538,7 +539,8 @@ public sealed class NotificationStack : StackPanel
 
     private void Down(Card c, MouseButtonEventArgs e)
     {
-        if (_drag is not null || c.Leaving) return;
+        // Only a swipe holds the capture; any other drag still set lost its Up outside the card.
+        if (_drag is { Axis: 'x' } || c.Leaving) return;
         var live = _cards.Where(k => !k.Leaving).ToList();
         // When folded, only the front card takes presses.
         if (!Expanded && live.IndexOf(c) > 0) return;           // hidden cards swallow presses
@@ -584,8 +586,8 @@ public sealed class NotificationStack : StackPanel
         _drag = null;
         if (d.Axis == 'y' || e is null) return;                 // resting, not clicking
 
-        // A click on a folded stack unfolds and pins it instead of opening.
-        if (!Expanded) { _pinned = true; Relayout(); return; }
+        // A click on a folded stack unfolds and pins it instead of opening; a lone card opens.
+        if (!Expanded && Count > 1) { _pinned = true; Relayout(); return; }
         if (_swallowClick) return;
         // The card is dismissed before Open runs; Open's exceptions are logged and not rethrown.
         Dismiss(c, 1, 0);
