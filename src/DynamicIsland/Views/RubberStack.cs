@@ -81,8 +81,8 @@ public sealed class RubberStack : StackPanel
             _chosen ??= Children.OfType<ToggleButton>().FirstOrDefault(t => t.IsChecked == true);
             Retarget(snap: true);
         };
-        // 0% idle: stop ticking while hidden.
-        IsVisibleChanged += (_, _) => { if (!IsVisible) Stop(); };
+        // 0% idle: stop ticking while hidden, and carry on from where it stopped once shown.
+        IsVisibleChanged += (_, _) => { if (!IsVisible) Stop(); else Start(); };
     }
 
     /// <summary>Adopt members added at runtime, and forget the pops of removed ones.</summary>
@@ -281,11 +281,11 @@ public sealed class RubberStack : StackPanel
         ReleaseMouseCapture();
     }
 
-    /// <summary>Losing the capture, by release or taken away, ends the drag and settles on a member.</summary>
+    /// <summary>Losing the capture, by release or taken away, ends the drag and settles on a member. A member's own capture, which it drops when the panel takes over, bubbles here too and is not the panel's.</summary>
     protected override void OnLostMouseCapture(MouseEventArgs e)
     {
         base.OnLostMouseCapture(e);
-        if (!_dragging) return;
+        if (!_dragging || e.OriginalSource != this) return;
         // Cleared before checking a member, so the re-aim after arrange and the frame loop's
         // settle test no longer treat the drag as running.
         _dragging = false;
