@@ -138,6 +138,7 @@ public sealed class AtollPlayer
             // Only a real picture is used, not the generic icon that can come back as a fallback.
             if (thumb?.Type == Windows.Storage.FileProperties.ThumbnailType.Image)
                 p.Thumbnail = RandomAccessStreamReference.CreateFromStream(thumb);
+            else thumb?.Dispose();
             item.ApplyDisplayProperties(p);
         }
         catch (Exception e)

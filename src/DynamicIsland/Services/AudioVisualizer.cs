@@ -53,9 +53,10 @@ public sealed class AudioVisualizer : IDisposable
     public void Start()
     {
         if (_rec != null) return;
+        WasapiRecorder? rec = null;
         try
         {
-            var rec = new WasapiRecorderBuilder().WithLoopbackCapture().Build();
+            rec = new WasapiRecorderBuilder().WithLoopbackCapture().Build();
             var wf = rec.WaveFormat;
             // At least one channel, so OnData never divides by zero.
             _channels = Math.Max(1, wf.Channels);
@@ -88,6 +89,8 @@ public sealed class AudioVisualizer : IDisposable
             Log.Write("visualiser: " + ex.Message);
             FailedAt = DateTime.Now;
             _rec = null;
+            // A recorder built before the failure still holds the audio client and the handlers.
+            try { rec?.Dispose(); } catch { }
         }
     }
 

@@ -140,19 +140,19 @@ public static class ControlCenter
     {
         var profiles = VpnProfiles();
         if (profiles.Count == 0) return null;
-        // rasdial without arguments lists the active connections. The first profile in file order
-        // whose name appears anywhere in that output wins.
-        var output = Rasdial("");
-        return profiles.FirstOrDefault(n => output.Contains(n, StringComparison.OrdinalIgnoreCase));
+        // rasdial without arguments lists the active connections, one name per line. The first
+        // profile in file order that stands as a whole line in that output wins.
+        var lines = Rasdial("").Split('\n').Select(l => l.Trim()).ToList();
+        return profiles.FirstOrDefault(n => lines.Contains(n, StringComparer.OrdinalIgnoreCase));
     }
 
     public static Task<bool> ConnectVpnAsync(string name) => Task.Run(() =>
     {
         // Quotes are stripped so the name stays one quoted argument.
         Rasdial($"\"{name?.Replace("\"", "")}\"");
-        // Success is judged by querying again and comparing the name exactly, not by rasdial's
-        // output.
-        return ConnectedVpn() == name;
+        // Success is judged by listing the connections again and finding the name as a whole line,
+        // not by rasdial's output; another profile may be connected as well.
+        return Rasdial("").Split('\n').Any(l => l.Trim().Equals(name, StringComparison.OrdinalIgnoreCase));
     });
 
     public static Task DisconnectVpnAsync(string name) => Task.Run(() => Rasdial($"\"{name?.Replace("\"", "")}\" /disconnect"));
@@ -169,7 +169,8 @@ public static class ControlCenter
         {
             var links = new[] { Environment.SpecialFolder.Programs, Environment.SpecialFolder.CommonPrograms, Environment.SpecialFolder.DesktopDirectory }
                 .Select(Environment.GetFolderPath).Where(Directory.Exists)
-                .SelectMany(r => { try { return Directory.EnumerateFiles(r, "*.lnk", SearchOption.AllDirectories); } catch { return Array.Empty<string>(); } })
+                // The options skip a subfolder the user may not read instead of throwing from ToList.
+                .SelectMany(r => { try { return Directory.EnumerateFiles(r, "*.lnk", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 }); } catch { return Array.Empty<string>(); } })
                 .ToList();
             // Catalog order sets priority, and the match is by prefix. "AmneziaVPN" precedes
             // "Amnezia", so such a link reports the longer name.

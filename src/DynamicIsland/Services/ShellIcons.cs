@@ -67,8 +67,8 @@ public static class ShellIcons
         var top = new byte[stride * h];
         Marshal.Copy(bmp.bmBits, top, 0, top.Length);
         var pixels = new byte[top.Length];
-        for (int y = 0; y < h; y++)   // the bitmap's rows come in the opposite order to what WPF wants
-            Buffer.BlockCopy(top, y * stride, pixels, (h - 1 - y) * stride, stride);
+        for (int y = 0; y < h; y++)   // a bottom-up bitmap's rows (positive height) come in the opposite order to what WPF wants
+            Buffer.BlockCopy(top, y * stride, pixels, (bmp.bmHeight < 0 ? y : h - 1 - y) * stride, stride);
         // The bytes are taken to be premultiplied BGRA.
         var source = BitmapSource.Create(w, h, 96, 96, System.Windows.Media.PixelFormats.Pbgra32, null, pixels, stride);
         // Freezing makes the image read-only and usable from threads other than the one that

@@ -64,7 +64,10 @@ public partial class ScreenshotEditor : Window
     }
 
     /// <summary>Сколько пикселей снимка в единице ширины холста на экране.</summary>
-    private double PixelsPerScreenUnit => _image.PixelWidth / Math.Max(1, CanvasHost.Width);
+    /// <remarks>The Viewbox shows the image at the least of the canvas width, its own cap and the
+    /// width the canvas height allows.</remarks>
+    private double PixelsPerScreenUnit => _image.PixelWidth / Math.Max(1, Math.Min(Math.Min(CanvasHost.Width, Zoom.MaxWidth),
+        CanvasHost.Height * _image.PixelWidth / _image.PixelHeight));
 
     private void ApplyPen()
     {
