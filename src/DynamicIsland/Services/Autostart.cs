@@ -18,7 +18,7 @@ public static class Autostart
     /// Resolves the packaged StartupTask on a pool thread, so the activation never waits on the
     /// caller's synchronization context.
     /// </summary>
-    private static StartupTask Task_() =>
+    private static StartupTask GetStartupTask() =>
         Task.Run(async () => await StartupTask.GetAsync(TaskId)).GetAwaiter().GetResult();
 
     public static bool IsEnabled
@@ -28,7 +28,7 @@ public static class Autostart
             if (AppPackage.IsPackaged)
             {
                 // Policy-enabled counts as enabled. Every other state reads as false.
-                try { return Task_()?.State is StartupTaskState.Enabled or StartupTaskState.EnabledByPolicy; }
+                try { return GetStartupTask()?.State is StartupTaskState.Enabled or StartupTaskState.EnabledByPolicy; }
                 catch { return false; }
             }
             using var key = Registry.CurrentUser.OpenSubKey(RunKey);
@@ -48,7 +48,7 @@ public static class Autostart
     {
         if (AppPackage.IsPackaged)
         {
-            var task = Task_();
+            var task = GetStartupTask();
             if (task == null) return;
             // Enabling goes through the shell's approval request — Windows shows its own
             // prompt; once declined, the state stays disabled until the user enables it in Settings.

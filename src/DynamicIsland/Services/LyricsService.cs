@@ -31,9 +31,8 @@ public sealed partial class LyricsService
         // format or the "v2|" prefix leaves old disk entries unreachable.
         var key = $"v2|{artist}\n{title}\n{Math.Round(duration.TotalSeconds / 2)}".ToLowerInvariant();
         if (_cache.TryGetValue(key, out var hit)) return hit;
-        var onDisk = FromDisk(key);
         // Item1 may be null: a remembered "not found" is served from memory and disk like a hit.
-        if (onDisk is { } cached) { _cache[key] = cached.Item1; return cached.Item1; }
+        if (FromDisk(key) is { } cached) { _cache[key] = cached.Item1; return cached.Item1; }
 
         // LRCLIB is asking to halt requests for a while
         if (DateTime.Now < _pauseUntil) return null;
@@ -53,12 +52,12 @@ public sealed partial class LyricsService
             if (result == null)
             {
                 // "A feat. B, C" gives "A".
-                var texts = MainArtist(artist);
+                var main = MainArtist(artist);
                 string?[] urls =
                 {
-                    texts.Length > 0 ? $"/api/search?track_name={E(title)}&artist_name={E(texts)}" : null,
-                    $"/api/search?q={E((texts + " " + title).Trim())}",
-                    texts.Length > 0 && duration > TimeSpan.Zero ? $"/api/search?track_name={E(title)}" : null,
+                    main.Length > 0 ? $"/api/search?track_name={E(title)}&artist_name={E(main)}" : null,
+                    $"/api/search?q={E((main + " " + title).Trim())}",
+                    main.Length > 0 && duration > TimeSpan.Zero ? $"/api/search?track_name={E(title)}" : null,
                 };
                 foreach (var url in urls)
                 {
@@ -68,9 +67,9 @@ public sealed partial class LyricsService
                     var items = doc.RootElement.EnumerateArray().ToList();
                     // in the search by title alone the artist of the line must match as well
                     bool titleSearch = !url.Contains("artist_name=") && !url.Contains("?q=");
-                    // The title-only URL is built only when texts is non-empty, so the artist
+                    // The title-only URL is built only when main is non-empty, so the artist
                     // filter here is never empty.
-                    var best = PickBest(items.Select(ToCandidate).ToList(), duration.TotalSeconds, titleSearch ? texts : null);
+                    var best = PickBest(items.Select(ToCandidate).ToList(), duration.TotalSeconds, titleSearch ? main : null);
                     if (best >= 0) result = FromRecord(items[best]);
                 }
             }

@@ -112,7 +112,7 @@ public static class MusicPlayers
             .Where(f => words.All(w => Path.GetRelativePath(folder, f).Contains(w, StringComparison.CurrentCultureIgnoreCase)))
             .Take(max)
             .OrderBy(f => f, StringComparer.CurrentCultureIgnoreCase)
-            .ToList()!;
+            .ToList();
     }
 
     /// <summary>

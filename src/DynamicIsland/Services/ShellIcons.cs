@@ -64,11 +64,11 @@ public static class ShellIcons
         if (GetObject(hbm, Marshal.SizeOf<BITMAP>(), ref bmp) == 0 || bmp.bmBits == 0 || bmp.bmBitsPixel != 32) return null;
         // The height can be negative, so its absolute value is the row count.
         int w = bmp.bmWidth, h = Math.Abs(bmp.bmHeight), stride = bmp.bmWidthBytes;
-        var top = new byte[stride * h];
-        Marshal.Copy(bmp.bmBits, top, 0, top.Length);
-        var pixels = new byte[top.Length];
+        var bits = new byte[stride * h];
+        Marshal.Copy(bmp.bmBits, bits, 0, bits.Length);
+        var pixels = new byte[bits.Length];
         for (int y = 0; y < h; y++)   // a bottom-up bitmap's rows (positive height) come in the opposite order to what WPF wants
-            Buffer.BlockCopy(top, y * stride, pixels, (bmp.bmHeight < 0 ? y : h - 1 - y) * stride, stride);
+            Buffer.BlockCopy(bits, y * stride, pixels, (bmp.bmHeight < 0 ? y : h - 1 - y) * stride, stride);
         // The bytes are taken to be premultiplied BGRA.
         var source = BitmapSource.Create(w, h, 96, 96, System.Windows.Media.PixelFormats.Pbgra32, null, pixels, stride);
         // Freezing makes the image read-only and usable from threads other than the one that

@@ -59,13 +59,13 @@ public sealed class SideToast : Window
         var col = new StackPanel { Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, MaxWidth = 280 };
         col.Children.Add(_title);
         col.Children.Add(_text);
-        var grid = new DockPanel { Children = { _badge, col } };
+        var row = new DockPanel { Children = { _badge, col } };
         DockPanel.SetDock(_badge, Dock.Left);
 
         _pill = new Border
         {
             CornerRadius = new(24), Padding = new(6, 6, 16, 6), BorderThickness = new(1),
-            Child = grid, Margin = new(8), Cursor = Cursors.Hand,
+            Child = row, Margin = new(8), Cursor = Cursors.Hand,
             RenderTransformOrigin = new(0, 0.5), RenderTransform = _scale,
             Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 18, ShadowDepth = 3, Opacity = 0.45, Color = Colors.Black }
         };
