@@ -20,7 +20,7 @@ public sealed class DropCore : FrameworkElement
     // One value, one velocity, one spring. Every channel relaxes toward a target that may move at
     // any time — velocity carries over, so a channel interrupted mid-flight is redirected rather
     // than restarted. Mass 1; reduced motion pins ζ to 1 so there is no overshoot to feel.
-    private sealed class S
+    private sealed class DampedSpring
     {
         public double X, V, T;
         public readonly double K;
@@ -29,7 +29,7 @@ public sealed class DropCore : FrameworkElement
         /// C = 2√k is critical damping for mass 1. For k = 420 that is about 41, against the 14 to
         /// 30 used below.
         /// </summary>
-        public S(double x, double k, double c) { X = x; T = x; K = k; C = Motion.Reduced ? 2 * Math.Sqrt(k) : c; }
+        public DampedSpring(double x, double k, double c) { X = x; T = x; K = k; C = Motion.Reduced ? 2 * Math.Sqrt(k) : c; }
         /// <summary>
         /// Velocity is updated first and the new velocity moves X (semi-implicit Euler). Moving X
         /// with the old V instead gains energy each step, and the stiff channels would blow up.
@@ -39,17 +39,17 @@ public sealed class DropCore : FrameworkElement
     }
 
     // Stiffness and damping per channel.
-    private readonly S _near = new(0, 300, 26);
+    private readonly DampedSpring _near = new(0, 300, 26);
     /// <summary>
     /// ζ = 14 / (2√420) ≈ 0.34, so the press pop visibly overshoots and rebounds. The other
     /// channels sit between about 0.65 and 0.92.
     /// </summary>
-    private readonly S _scale = new(1, 420, 14);
-    private readonly S _arrow = new(1, 420, 30);
-    private readonly S _pct = new(0, 420, 30);
-    private readonly S _ring = new(0, 300, 30);
-    private readonly S _green = new(0, 260, 21);
-    private readonly S _check = new(0, 200, 26);
+    private readonly DampedSpring _scale = new(1, 420, 14);
+    private readonly DampedSpring _arrow = new(1, 420, 30);
+    private readonly DampedSpring _pct = new(0, 420, 30);
+    private readonly DampedSpring _ring = new(0, 300, 30);
+    private readonly DampedSpring _green = new(0, 260, 21);
+    private readonly DampedSpring _check = new(0, 200, 26);
 
     private double _progress, _shown, _clock;
     private bool _working, _finishing, _ticking;
@@ -225,8 +225,7 @@ public sealed class DropCore : FrameworkElement
 
         // The glyph at 0.36×dim, breathing up to 3.5pt, gliding up and away as the drop begins
         // (12pt, shrinking to 0.6).
-        var probe = VisualTreeHelper.GetDpi(this);
-        double dpi = probe.PixelsPerDip;
+        double dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
         double arrowT = Math.Clamp(_arrow.X, 0, 1);
         if (arrowT > .01)
         {
@@ -466,8 +465,7 @@ public sealed class EqView : FrameworkElement
         // element.
         dc.DrawRectangle(Brushes.Transparent, null, new Rect(0, 0, w, ActualHeight));
         double alpha = Bypassed ? .45 : 1.0;
-        var grid = new Pen(new SolidColorBrush(Color.FromArgb((byte)(38 * alpha), 255, 255, 255))
-            { }, 1);
+        var grid = new Pen(new SolidColorBrush(Color.FromArgb((byte)(38 * alpha), 255, 255, 255)), 1);
         var zero = new Pen(new SolidColorBrush(Color.FromArgb((byte)(69 * alpha), 255, 255, 255)), 1)
             { DashStyle = new DashStyle([2, 3], 0) };
         dc.DrawLine(zero, new Point(0, Y(0)), new Point(w, Y(0)));

@@ -310,10 +310,10 @@ public sealed class NotificationStack : StackPanel
 
     private void Paint(Card card)
     {
-        var accent = (App.Current.TryFindResource("IslandBg") as SolidColorBrush)?.Color ?? Colors.Black;
+        var island = (App.Current.TryFindResource("IslandBg") as SolidColorBrush)?.Color ?? Colors.Black;
         // The fallback takes IslandBg's RGB, fully opaque.
-        card.Face.Background = App.Current.TryFindResource("CardBg") as Brush ?? new SolidColorBrush(Color.FromRgb(accent.R, accent.G, accent.B));
-        card.Close.Background = new SolidColorBrush(Color.FromRgb(accent.R, accent.G, accent.B));
+        card.Face.Background = App.Current.TryFindResource("CardBg") as Brush ?? new SolidColorBrush(Color.FromRgb(island.R, island.G, island.B));
+        card.Close.Background = new SolidColorBrush(Color.FromRgb(island.R, island.G, island.B));
     }
 
     private static void Fade(UIElement e, double to) =>
@@ -488,8 +488,8 @@ public sealed class NotificationStack : StackPanel
                     double force = -SpringK * c.X - SpringC * c.V;
                     c.V += force * dt / 4; c.X += c.V * dt / 4;
                 }
-                // Settles within half a pixel and under Peek (10) px/s, then snaps to exactly 0.
-                if (Math.Abs(c.X) < .5 && Math.Abs(c.V) < Peek) { c.X = 0; c.V = 0; c.Physics = 0; }
+                // Settles within half a pixel and under 10 px/s, then snaps to exactly 0.
+                if (Math.Abs(c.X) < .5 && Math.Abs(c.V) < 10) { c.X = 0; c.V = 0; c.Physics = 0; }
                 else busy = true;
             }
             else if (c.Physics == 2)                 // flung — accelerate off screen
@@ -574,8 +574,8 @@ public sealed class NotificationStack : StackPanel
 
         c.X = d.X0 + dx;                                        // 1:1
         d.Samples.Add((e.Timestamp, c.X));
-        // The sample history is capped at MaxCards entries.
-        if (d.Samples.Count > MaxCards) d.Samples.RemoveAt(0);
+        // The sample history is capped at 12 entries.
+        if (d.Samples.Count > 12) d.Samples.RemoveAt(0);
         Apply();
     }
 

@@ -17,7 +17,7 @@ using FlowDirection = System.Windows.FlowDirection;
 using Image = System.Windows.Controls.Image;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using Orientation = System.Windows.Controls.Orientation;
-using Pointy = System.Windows.Point;
+using Point = System.Windows.Point;
 using Size = System.Windows.Size;
 using TextBox = System.Windows.Controls.TextBox;
 using ToolTip = System.Windows.Controls.ToolTip;
@@ -48,8 +48,8 @@ public sealed class RubberStack : StackPanel
     /// <summary>The icon's dip when its member gets checked.</summary>
     private static readonly (double K, double C) Pop = (520, 16);
 
-    private readonly S _a = new(0, Lead.K, Lead.C), _b = new(0, Lead.K, Lead.C);
-    private readonly Dictionary<ToggleButton, (S S, ScaleTransform T)> _pops = [];
+    private readonly DampedSpring _a = new(0, Lead.K, Lead.C), _b = new(0, Lead.K, Lead.C);
+    private readonly Dictionary<ToggleButton, (DampedSpring S, ScaleTransform T)> _pops = [];
     private ToggleButton? _chosen;
     private Rect _target;
     private bool _placed, _ticking;
@@ -159,7 +159,7 @@ public sealed class RubberStack : StackPanel
         if (!el.IsArrangeValid || el.ActualWidth <= 0) return Rect.Empty;
         // For a direct child the layout offset is enough. A deeper element needs a full transform
         // into this panel's space.
-        var at = VisualTreeHelper.GetParent(el) == this ? (System.Windows.Point)VisualTreeHelper.GetOffset(el) : el.TranslatePoint(new(0, 0), this);
+        var at = VisualTreeHelper.GetParent(el) == this ? (Point)VisualTreeHelper.GetOffset(el) : el.TranslatePoint(new(0, 0), this);
         return new(at, new Size(el.ActualWidth, el.ActualHeight));
     }
 
@@ -335,9 +335,9 @@ public sealed class RubberStack : StackPanel
         // springs with a zero or duplicated interval, so it is skipped.
         if (now == _lastFrame) return;
         // The first frame has no previous time, so it steps one 60Hz interval; later gaps are
-        // capped at 100/3000 = 1/30 s, so a 200 ms stall advances the springs only 33 ms instead
+        // capped at 1/30 s, so a 200 ms stall advances the springs only 33 ms instead
         // of flinging them.
-        var dt = _lastFrame == TimeSpan.Zero ? 1.0 / 60 : Math.Min((now - _lastFrame).TotalSeconds, 100.0 / 3000);
+        var dt = _lastFrame == TimeSpan.Zero ? 1.0 / 60 : Math.Min((now - _lastFrame).TotalSeconds, 1.0 / 30);
         _lastFrame = now;
         // Splitting the interval into four keeps each Euler step near 4 ms at 60Hz, small enough
         // for the stiff drag springs (K 1100) to settle without jitter.
@@ -370,7 +370,7 @@ public sealed class RubberStack : StackPanel
         var c = Length(_target);
         // Example, horizontal: a span twice the member's length gives 1/√2 ≈ .71 of its height,
         // and at four times it bottoms out at the .66 clamp.
-        var around = (Horizontal ? _target.Height : _target.Width) * System.Math.Clamp(1.0 / System.Math.Sqrt((double)b / System.Math.Max(1.0, c)), Horizontal ? .66 : .92, Horizontal ? 1.1 : 1.04);
+        var around = (Horizontal ? _target.Height : _target.Width) * Math.Clamp(1.0 / Math.Sqrt(b / Math.Max(1.0, c)), Horizontal ? .66 : .92, Horizontal ? 1.1 : 1.04);
         var mid = Horizontal ? _target.Y + _target.Height / 2 : _target.X + _target.Width / 2;
         var head = Horizontal ? new Rect(a, mid - around / 2, b, around) : new Rect(mid - around / 2, a, around, b);
         var radius = Math.Min(PillRadius, around / 2);
@@ -384,7 +384,7 @@ public sealed class RubberStack : StackPanel
     }
 
     /// <summary>One damped spring: position X pulled toward target T with stiffness K and damping C, integrated by semi-implicit Euler; still within 0.05px and 0.5px/s.</summary>
-    private sealed class S(double x, double k, double c)
+    private sealed class DampedSpring(double x, double k, double c)
     {
         public double X = x, V, T = x, K = k, C = c;
         // With reduced motion the damping goes critical, so nothing overshoots.

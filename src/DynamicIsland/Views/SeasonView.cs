@@ -443,7 +443,7 @@ public sealed class SeasonView : FrameworkElement
         // Popping only the scale leaves the translate and rotate in place for the midrib.
         dc.Pop();
         // Midrib drawn without the squash scale.
-        dc.DrawLine(LeafVein, new Point(-size * 0.8 * Math.Cos(0), 0), new Point(size * 0.8, 0));
+        dc.DrawLine(LeafVein, new Point(-size * 0.8, 0), new Point(size * 0.8, 0));
         // This undoes the rotation, then the translation.
         dc.Pop(); dc.Pop();
     }
